@@ -3,7 +3,7 @@ using System.Windows.Forms;
 
 namespace RenleVik
 {
-    // The window's log: a timestamped line a entry, added on the UI thread
+    // The window's log: one timestamped line an entry, added on the UI thread
     public class Log
     {
         private ListBox _list;
