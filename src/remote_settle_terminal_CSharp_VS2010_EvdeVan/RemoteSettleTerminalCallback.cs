@@ -534,7 +534,7 @@ namespace RenleVik
                     read = stream.Read(response, 0, response.Length);
                     sb_in.AppendFormat("{0}",
                         tillEncoding.GetString(response, 0, read));
-                } while (stream.DataAvailable || sb_in[sb_in.Length - 1] != '\n');
+                } while (read > 0 && (stream.DataAvailable || sb_in[sb_in.Length - 1] != '\n'));
             }
             XDocument doc = XDocument.Parse(sb_in.ToString());
             if (doc.Root.Name == "FAILEDERROR")
@@ -574,7 +574,7 @@ namespace RenleVik
                     read = stream.Read(response, 0, response.Length);
                     sb_in.AppendFormat("{0}",
                         tillEncoding.GetString(response, 0, read));
-                } while (stream.DataAvailable || sb_in[sb_in.Length - 1] != '\n');
+                } while (read > 0 && (stream.DataAvailable || sb_in[sb_in.Length - 1] != '\n'));
             }
             stream.Close();
             client.Close();
@@ -614,7 +614,7 @@ namespace RenleVik
                     read = stream.Read(response, 0, response.Length);
                     sb_in.AppendFormat("{0}",
                         tillEncoding.GetString(response, 0, read));
-                } while (stream.DataAvailable || sb_in[sb_in.Length - 1] != '\n');
+                } while (read > 0 && (stream.DataAvailable || sb_in[sb_in.Length - 1] != '\n'));
             }
             XDocument doc = XDocument.Parse(sb_in.ToString());
             if (doc.Root.Name == "FAILEDERROR")
@@ -649,7 +649,7 @@ namespace RenleVik
                     read = stream.Read(response, 0, response.Length);
                     sb_in.AppendFormat("{0}",
                         tillEncoding.GetString(response, 0, read));
-                } while (stream.DataAvailable || sb_in[sb_in.Length - 1] != '\n');
+                } while (read > 0 && (stream.DataAvailable || sb_in[sb_in.Length - 1] != '\n'));
             }
             stream.Close();
             client.Close();
@@ -686,7 +686,7 @@ namespace RenleVik
                     read = stream.Read(response, 0, response.Length);
                     sb_in.AppendFormat("{0}",
                         tillEncoding.GetString(response, 0, read));
-                } while (stream.DataAvailable || sb_in[sb_in.Length - 1] != '\n');
+                } while (read > 0 && (stream.DataAvailable || sb_in[sb_in.Length - 1] != '\n'));
             }
             XDocument doc = XDocument.Parse(sb_in.ToString());
             if (doc.Root.Name == "FAILEDERROR")
@@ -699,7 +699,7 @@ namespace RenleVik
 
             if (doc.Element("RESPONSE").Value != "OK")
             {
-                return;
+                throw new TillCommsException(doc.Element("RESPONSE").Value);
             }
          
             string strMessage = payment.GetXML(); 
@@ -718,7 +718,7 @@ namespace RenleVik
                     read = stream.Read(response, 0, response.Length);
                     sb_in.AppendFormat("{0}",
                         tillEncoding.GetString(response, 0, read));
-                } while (stream.DataAvailable || sb_in[sb_in.Length - 1] != '\n');
+                } while (read > 0 && (stream.DataAvailable || sb_in[sb_in.Length - 1] != '\n'));
             }
        
             doc = XDocument.Parse(sb_in.ToString());
@@ -727,6 +727,10 @@ namespace RenleVik
             client.Close();
 
             string res = doc.Element("RESPONSE").Element("RESULT").Value.ToUpper();
+            if (res != "OK")
+            {
+                throw new TillCommsException(res);
+            }
         }
 
         static Encoding tillEncoding = Encoding.GetEncoding(858);

@@ -1,8 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using PS.Terminal.Link.Bridge.RemoteSettleTerminalService;
@@ -68,6 +71,30 @@ namespace RenleVik.Tests
             return ((ListBox)_program.Form.Controls[0]).Items.Cast<string>().Any(line => line.Contains(text));
         }
 
+        // A callback whose till, on this port, takes one connection for each array of replies: it answers each
+        // message after DEVICEINFO with the next reply, as it is written, and hangs up after the last
+        private static RemoteSettleTerminalCallback TillAnswering(int port, params string[][] connections)
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Start();
+            new Thread(() =>
+            {
+                foreach (string[] replies in connections)
+                    using (TcpClient client = listener.AcceptTcpClient())
+                    {
+                        StreamReader reader = new StreamReader(client.GetStream());
+                        reader.ReadLine();
+                        foreach (string reply in replies)
+                        {
+                            reader.ReadLine();
+                            client.GetStream().Write(Encoding.ASCII.GetBytes(reply), 0, reply.Length);
+                        }
+                    }
+                listener.Stop();
+            }) { IsBackground = true }.Start();
+            return new RemoteSettleTerminalCallback("826", "127.0.0.1", port, "renle", new[] { "" }.ToList(), true, "", true);
+        }
+
         [Fact]
         public void StartLogsWhereItListensAndWhichTill()
         {
@@ -80,6 +107,11 @@ namespace RenleVik.Tests
             string[] stations = Send("LIST 1").Split(' ');
             Assert.Contains("T5", stations);
             Assert.Contains("T9", stations);
+
+            RemoteSettleTerminalCallback hangsUp = TillAnswering(18713, new[] { "<RESPONSE>OK" });
+            Task<RemoteStationList> list = Task.Run(() => hangsUp.GetRemoteStationList(new RemoteStationListRequest { ClerkID = "1" }));
+            Assert.True(list.Wait(TimeSpan.FromSeconds(10)));
+            Assert.Empty(list.Result.Stations);
         }
 
         [Fact]
@@ -153,6 +185,17 @@ namespace RenleVik.Tests
             Assert.Equal("OK", Send("OUTCOME 4 Ok 1200 0 100"));
             Assert.Null(Open("TABLE", "7"));
             Assert.True(Logged("send payment for: 1200 + 100 to check TABLE : 7"));
+
+            RemoteSettleTerminalCallback refuses = TillAnswering(18714,
+                new[] { "<RESPONSE>OK</RESPONSE>\n", "<RESPONSE><TABLE><NUMBER>8</NUMBER><TOTAL>9.00</TOTAL></TABLE></RESPONSE>\n" },
+                new[] { "<RESPONSE>OK</RESPONSE>\n", "<RESPONSE><RESULT>Declined</RESULT></RESPONSE>\n" },
+                new[] { "<RESPONSE>Locked out</RESPONSE>\n" });
+            refuses.RemoteStationLock(new RemoteStationLockRequest { TerminalId = "4", StationID = "T8" });
+            TransactionFinalize outcome = new TransactionFinalize { TerminalId = "4", Status = TransactionResponse.Ok, OriginalAmount = 900 };
+            refuses.RemoteStationOutcome(outcome);
+            Assert.True(Logged("Communication error with till: DECLINED"));
+            refuses.RemoteStationOutcome(outcome);
+            Assert.True(Logged("Communication error with till: Locked out"));
         }
 
         [Fact]
