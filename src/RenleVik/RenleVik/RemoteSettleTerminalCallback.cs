@@ -142,23 +142,22 @@ namespace RenleVik
                 }
 
                 XElement total = table.Element("TOTAL");
-                string ee = total.Value;
+                string totalText = total.Value;
 
                 int intTotal = 0;
                 int nBase = 1;
-                for (int i = ee.Length - 1; i >= 0; i--)
+                for (int i = totalText.Length - 1; i >= 0; i--)
                 {
-                    char c = ee[i];
+                    char c = totalText[i];
                     if (c != '.')
                     {
                         intTotal = intTotal + (int.Parse(c.ToString() ) * nBase);
                         nBase = nBase * 10;
                     }
                 }
-                int value = intTotal;
 
-                Trace.WriteLine(DateTime.Now + " sending total " + value);
-                response.Amount = value;
+                Trace.WriteLine(DateTime.Now + " sending total " + intTotal);
+                response.Amount = intTotal;
 
                 LockedTables.Add(request.TerminalId, request.StationID.ToUpper());
 
@@ -195,7 +194,7 @@ namespace RenleVik
 
             XElement check = table.Element(rootTag);
 
-            double tax = 0.0;
+            double total = 0.0;
 
             int lineCount = 0;
 
@@ -383,7 +382,7 @@ namespace RenleVik
 
             if (check.Element("HEADER").Element("ADDONTAX") != null)
             {
-                tax += double.Parse(check.Element("HEADER").Element("ADDONTAX").Value);
+                total += double.Parse(check.Element("HEADER").Element("ADDONTAX").Value);
                 string taxstr = _currencySymbol + check.Element("HEADER").Element("ADDONTAX").Value;
 
                 lines.Add(new LineItem
@@ -397,7 +396,7 @@ namespace RenleVik
             }
             if (check.Element("HEADER").Element("SERVICECHARGE") != null)
             {
-                tax += double.Parse(check.Element("HEADER").Element("SERVICECHARGE").Value);
+                total += double.Parse(check.Element("HEADER").Element("SERVICECHARGE").Value);
                 string taxstr = _currencySymbol + check.Element("HEADER").Element("SERVICECHARGE").Value;
 
                 lines.Add(new LineItem
@@ -410,8 +409,8 @@ namespace RenleVik
                 );
             }
 
-            tax += double.Parse( check.Element("HEADER").Element("TOTAL").Value);
-            string totalString = String.Format( "{0}{1:0.00}", _currencySymbol, tax);
+            total += double.Parse( check.Element("HEADER").Element("TOTAL").Value);
+            string totalString = String.Format( "{0}{1:0.00}", _currencySymbol, total);
 
             lines.Add(new LineItem
             {
@@ -630,12 +629,12 @@ namespace RenleVik
                 return null;
             }
 
-            string tt = tableNum.type == checkType.CHECK ? "CHECK" : "TABLE";
+            string rootTag = tableNum.type == checkType.CHECK ? "CHECK" : "TABLE";
             
             byte[] arrMessage =
                 tillEncoding.GetBytes(String.Format(
                                 "<OPENCHECK><{0}>{1}</{0}></OPENCHECK>\n",
-                                tt,
+                                rootTag,
                                 tableNum.number));
             stream.Write(arrMessage, 0, arrMessage.Length);
             stream.Flush();
