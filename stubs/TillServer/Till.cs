@@ -90,7 +90,7 @@ namespace TillServer
                     if (check == null)
                         return Failed("EDOESNOTEXIST", "Check not open");
                     return new XElement(check.Name,
-                        new XElement("HEADER", check.Element("HEADER").Elements(), new XElement("TOTAL", Money(Items(check)))),
+                        new XElement("HEADER", check.Element("HEADER").Elements(), new XElement("TOTAL", Money(ItemTotal(check)))),
                         check.Element("CONTENT"))
                         .ToString(SaveOptions.DisableFormatting);
                 case "PAYMENT":
@@ -98,8 +98,8 @@ namespace TillServer
                         return Failed("EDOESNOTEXIST", "Check not open");
                     decimal amount = decimal.Parse(message.Element("AMOUNT").Value, invariant);
                     decimal gratuity = decimal.Parse(message.Element("GRATUITY").Value, invariant);
-                    check.SetAttributeValue("paid", Money(Sum(check, "paid") + amount));
-                    check.SetAttributeValue("gratuity", Money(Sum(check, "gratuity") + gratuity));
+                    check.SetAttributeValue("paid", Money(AmountOf(check, "paid") + amount));
+                    check.SetAttributeValue("gratuity", Money(AmountOf(check, "gratuity") + gratuity));
                     Console.WriteLine("Payment {0} + gratuity {1} ({2}) taken for {3} {4}, {5} due",
                         Money(amount), Money(gratuity), message.Element("TYPE").Value, check.Name, wanted.Value, Money(Due(check)));
                     if (Due(check) <= 0)
@@ -110,7 +110,7 @@ namespace TillServer
             }
         }
 
-        private static decimal Items(XElement check)
+        private static decimal ItemTotal(XElement check)
         {
             return check.Element("CONTENT").Elements("ITEM").Sum(i => decimal.Parse(i.Attribute("value").Value, invariant));
         }
@@ -119,11 +119,11 @@ namespace TillServer
         private static decimal Due(XElement check)
         {
             XElement header = check.Element("HEADER");
-            return Items(check) + Sum(header, "ADDONTAX") + Sum(header, "SERVICECHARGE") - Sum(check, "paid");
+            return ItemTotal(check) + AmountOf(header, "ADDONTAX") + AmountOf(header, "SERVICECHARGE") - AmountOf(check, "paid");
         }
 
         // the amount in an element or attribute of that name, 0 where there is none
-        private static decimal Sum(XElement parent, string name)
+        private static decimal AmountOf(XElement parent, string name)
         {
             string value = (string)parent.Element(name) ?? (string)parent.Attribute(name);
             return value == null ? 0 : decimal.Parse(value, invariant);
